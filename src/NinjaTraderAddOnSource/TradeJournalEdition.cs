@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+using NinjaTrader.Gui;
+
+namespace NinjaTrader.TradeJournal {
+    public static class Edition { public const bool Commercial = true; }
+}

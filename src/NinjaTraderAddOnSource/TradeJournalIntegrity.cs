@@ -1,0 +1,3 @@
+namespace NinjaTrader.TradeJournal {
+    public enum HintReadKind { None, Stale, Legacy, Corrupt, Valid }
+}
