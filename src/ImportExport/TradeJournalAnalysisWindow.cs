@@ -144,10 +144,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (Report.Trades == 0)
                 return;
 
-            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by instrument", Report.ByInstrument, wide: true));
+            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by instrument", Report.ByInstrument, horizontal: true));
             chartHost.Children.Add(TradeJournalCharts.Equity(Report));
-            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by hour of day", Report.ByHour, wide: false));
-            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by weekday", Report.ByWeekday, wide: false));
+            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by hour of day", Report.ByHour, horizontal: false));
+            chartHost.Children.Add(TradeJournalCharts.Buckets("P/L by weekday", Report.ByWeekday, horizontal: false));
             chartHost.Children.Add(TradeJournalCharts.Ladder(Report));
             chartHost.Children.Add(TradeJournalCharts.Scatter(Report));
             ResizeCards();

@@ -1,8 +1,5 @@
 namespace NinjaTrader.TradeJournal {
+    // What this add-on may do: Personal (an edition that needs no licence), Trial (the seven days
+    // are not over), Licensed (a licence verified), Locked (neither).
     public enum AccessState { Personal, Trial, Licensed, Locked }
-    public interface ITrialStore {
-        string Name { get; }
-        string Read();
-        bool Write(string record);
-    }
 }

@@ -10,7 +10,7 @@ namespace NinjaTrader.TradeJournal {
     public delegate void ExcursionFetch(TradeRecord rec, Action<double, double, string> done);
 
     public enum SnapshotMode { WholeWindow, ChartAreaOnly }
-    public enum ScreenshotAccountFilter { AllAccounts, LiveOnly }
+    public enum ScreenshotAccountFilter { AllTrades, LiveOnly }
 
     public static class ProductVersion { public const string Version = "1.0.0"; public const int Major = 1; }
 }

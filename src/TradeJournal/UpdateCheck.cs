@@ -23,15 +23,15 @@ namespace NinjaTrader.TradeJournal
     {
         // Where the release manifest is published.
         public const string ManifestUrl =
-            "https://www.talnozo.example/download/trading-journal-nt8/latest.json";
+            "https://www.talnozo.com/download/trading-journal-nt8/latest.json";
 
         // The known download page, used when a manifest URL cannot be trusted.
         public const string DownloadPage =
-            "https://www.talnozo.example/download/trading-journal-nt8";
+            "https://www.talnozo.com/download/trading-journal-nt8";
 
         // What gets opened from the manifest is forced back to this host, so a bad
         // or compromised manifest can never redirect the user elsewhere.
-        private const string Site = "https://www.talnozo.example/";
+        private const string Site = "https://www.talnozo.com/";
 
         // Counts requests actually made.
         private static int requests = 0;
@@ -91,8 +91,8 @@ namespace NinjaTrader.TradeJournal
                 return new UpdateResult
                 {
                     Outcome = Compare(v, currentVersion) > 0
-                        ? UpdateOutcome.UpdateAvailable
-                        : UpdateOutcome.UpToDate,
+                        ? UpdateOutcome.Available
+                        : UpdateOutcome.Latest,
                     Version = v,
                     Url = url as string,
                     Notes = notes as string

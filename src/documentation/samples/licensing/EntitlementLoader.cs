@@ -8,13 +8,6 @@ using NinjaTrader.NinjaScript;
 // What this add-on may do, and the environment the licensing reads and writes.
 namespace NinjaTrader.TradeJournal
 {
-    public enum AccessState
-    {
-        Licensed,   // a licence verified
-        Trial,      // the seven days are not over
-        Locked,     // neither
-    }
-
     public sealed class EntitlementStatus
     {
         public AccessState State { get; set; }
