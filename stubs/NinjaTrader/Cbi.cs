@@ -12,12 +12,12 @@ using NinjaTrader.Data;
 
 namespace NinjaTrader.Cbi
 {
-    public enum ConnectionStatus { Connected, Disconnected }
-    public enum Provider { Playback, Sim, Rithmic }
-    public enum Mode { Live, Simulation }
+    public enum ConnectionStatus { Disconnected, Connected }
+    public enum Provider { Playback, Sim }
+    public enum Mode { Live }
     public enum OrderState { Initialized, Submitted, Accepted, TriggerPending, Working, ChangePending, ChangeSubmitted, PartFilled, Filled, Cancelled }
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
-    public enum OrderType { Market, Limit, StopMarket, StopLimit }
+    public enum OrderType { Limit, StopMarket, StopLimit }
     public enum MarketPosition { Flat, Long, Short }
     public enum AccountItem { UnrealizedProfitLoss }
     public enum Currency { UsDollar }
@@ -111,10 +111,15 @@ namespace NinjaTrader.Cbi
                 Time = time
             };
             lock (Executions) Executions.Add(execution);
+            RaiseExecutionUpdate(execution);
+            return execution;
+        }
 
+        /// <summary>Host side: ExecutionUpdate for an execution, as a fill or a reconnect that repeats it.</summary>
+        public void RaiseExecutionUpdate(Execution execution)
+        {
             EventHandler<ExecutionEventArgs> handler = ExecutionUpdate;
             if (handler != null) handler(this, new ExecutionEventArgs { Execution = execution });
-            return execution;
         }
 
         /// <summary>Host side: an order changes state; it is kept with its updates and OrderUpdate is raised.</summary>

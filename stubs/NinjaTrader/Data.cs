@@ -9,7 +9,7 @@ using NinjaTrader.Cbi;
 
 namespace NinjaTrader.Data
 {
-    public enum MarketDataType { Last, Bid, Ask }
+    public enum MarketDataType { Last }
 
     public class MarketDataEventArgs : EventArgs
     {
