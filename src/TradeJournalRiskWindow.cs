@@ -329,10 +329,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private static double ParseDouble(string text, double fallback, double min, double max)
         {
-            string t = (text ?? string.Empty).Trim().Replace("$", string.Empty).Replace(",", string.Empty).Replace("%", string.Empty);
+            string t = (text ?? string.Empty).Trim().Replace("$", string.Empty).Replace("%", string.Empty);
             double v;
+            // The boxes show the user's culture, where the comma may be the decimal point; only
+            // the invariant reading drops it as a thousands separator.
             if (!double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out v)
-                && !double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+                && !double.TryParse(t.Replace(",", string.Empty), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return fallback;
             return Math.Max(min, Math.Min(max, v));
         }

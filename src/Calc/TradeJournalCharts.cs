@@ -165,11 +165,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                     double rowH = (h - TopPad) / buckets.Count;
                     double labelW = 110;
                     double barSpace = Math.Max(20, w - labelW - 70);
+                    // The zero line sits as far right of the labels as the largest loss needs.
+                    double loss = Math.Max(0, -buckets.Min(b => b.NetPnl));
+                    double span = Math.Max(Math.Max(0, buckets.Max(b => b.NetPnl)) + loss, 1);
+                    double zeroX = labelW + loss / span * barSpace;
 
                     for (int i = 0; i < buckets.Count; i++)
                     {
                         AnalysisBucket b = buckets[i];
-                        double barW = Math.Abs(b.NetPnl) / max * barSpace;
+                        double barW = Math.Abs(b.NetPnl) / span * barSpace;
                         double top  = TopPad + i * rowH;
 
                         Rectangle rect = new Rectangle
@@ -181,14 +185,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                         // A winner bar grows to the right, a loser bar to the
                         // left, so the sign reads without reading the figure.
-                        Canvas.SetLeft(rect, b.NetPnl >= 0 ? labelW : labelW - barW);
+                        Canvas.SetLeft(rect, b.NetPnl >= 0 ? zeroX : zeroX - barW);
                         Canvas.SetTop(rect, top);
 
                         panel.Children.Add(rect);
 
                         TextBlock name = Label(b.Label + (b.Thin ? "  (thin)" : ""), 2, top + 1);
                         TextBlock value = Label(Money(b.NetPnl) + "   " + b.Trades + " trades",
-                                                labelW + (b.NetPnl >= 0 ? barW + 6 : 6), top + 1);
+                                                zeroX + (b.NetPnl >= 0 ? barW + 6 : 6), top + 1);
 
                         panel.Children.Add(name);
                         panel.Children.Add(value);
@@ -200,7 +204,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // A faint zero line, so a flat bar still reads as zero
                     panel.Children.Add(new Line
                     {
-                        X1 = labelW, X2 = labelW, Y1 = 10, Y2 = h,
+                        X1 = zeroX, X2 = zeroX, Y1 = 10, Y2 = h,
                         Stroke = AxisBrush, StrokeThickness = 1
                     });
                 }

@@ -43,7 +43,6 @@ namespace NinjaTrader.TradeJournal
         private readonly object importLock = new object();
 
         private Dictionary<string, List<HistoricalStop>> historicalStops;
-        private bool replayMode;
         private HashSet<string> replayDedupe;
         private List<TradeRecord> replayBackfilled;
         private readonly object watchLock = new object();
@@ -517,6 +516,8 @@ namespace NinjaTrader.TradeJournal
             int before;
             lock (sync) before = records.Count;
 
+            // One replay at a time: a history import shares the replay's dedupe set and stops.
+            lock (importLock)
             try
             {
                 var executions = new List<Execution>();
@@ -677,7 +678,6 @@ namespace NinjaTrader.TradeJournal
                 replayBackfilled = new List<TradeRecord>();
                 foreach (TradeRecord r in records)
                     replayDedupe.Add(TradeKey(r.Account, r.Instrument, r.TradeId));
-                replayMode = true;
                 historicalStops = stops;
             }
 
@@ -699,14 +699,13 @@ namespace NinjaTrader.TradeJournal
                         continue;
                     }
                     done++;
-                    HandleExecution(x);
+                    HandleExecution(x, true);
                 }
             }
             finally
             {
                 lock (sync)
                 {
-                    replayMode = false;
                     replayDedupe = null;
                     historicalStops = null;
                     backfilled = replayBackfilled;
@@ -715,7 +714,13 @@ namespace NinjaTrader.TradeJournal
                     foreach (KeyValuePair<string, OpenPosition> kv in snapshot)
                     {
                         OpenPosition rebuilt;
-                        if (!openPositions.TryGetValue(kv.Key, out rebuilt)) continue;
+                        if (!openPositions.TryGetValue(kv.Key, out rebuilt))
+                        {
+                            // None of its fills started from flat, so the replay never saw the
+                            // position opened: it is still open and goes back as it was.
+                            if (!synced.ContainsKey(kv.Key)) { openPositions[kv.Key] = kv.Value; openDirty = true; }
+                            continue;
+                        }
 
                         // The position was rebuilt by the replay, so any stop recorded against it
                         // was dropped. Only restore it when the opening leg is unchanged.
@@ -948,7 +953,7 @@ namespace NinjaTrader.TradeJournal
             {
                 if (RefuseWhenBlocked("OnExecutionUpdate")) return;
                 if (e == null || e.Execution == null) return;
-                HandleExecution(e.Execution);
+                HandleExecution(e.Execution, false);
             }
             catch (Exception ex)
             {
@@ -956,7 +961,7 @@ namespace NinjaTrader.TradeJournal
             }
         }
 
-        private void HandleExecution(Execution execution)
+        private void HandleExecution(Execution execution, bool replay)
         {
             // Every fact the reconstruction needs from the execution is captured once.
             if (execution == null || execution.Instrument == null || execution.Account == null) return;
@@ -965,22 +970,21 @@ namespace NinjaTrader.TradeJournal
             ExecutionFacts facts = ExecutionFacts.Resolve(execution);
             string dedupeKey = facts.DedupeKey;
             TradeRecord completed = null;
-            bool replayed;
 
             lock (sync)
             {
                 // Reconnects can repeat executions, so every execution id is remembered.
                 // A replay is not skipped on a known id; trades it rebuilds are deduplicated instead.
-                if (!replayMode && processedExecs.ContainsKey(dedupeKey)) return;
+                // A live fill that arrives while a replay runs is still a live fill.
+                if (!replay && processedExecs.ContainsKey(dedupeKey)) return;
                 processedExecs[dedupeKey] = DateTime.Now;
                 processedDirty = true;
 
-                replayed = replayMode;
                 completed = ApplyExecution(facts);
             }
 
             if (completed != null)
-                PublishNewRecord(completed, execution.Instrument, replayed);
+                PublishNewRecord(completed, execution.Instrument, replay);
             else
                 RequestSave();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.TradeJournal;
 using Xunit;
@@ -61,6 +62,76 @@ public class ImportTests
             Assert.Equal(21010.00, trade.EntryPrice, 6);
             Assert.Equal(21000.00, trade.InitialStop);
             Assert.Equal(400.00, trade.Pnl, 6);
+        }
+    }
+
+    [Fact]
+    public void AnImportKeepsAnOpenPositionWhoseOpeningFillIsOutsideTheRange()
+    {
+        using (var host = new JournalHost())
+        {
+            var es = new Instrument("ES 12-26", 0.25, 50);
+            Account sim = host.Watched("Open1");
+            sim.ApplyFill(es, OrderAction.Buy, 1, 6000.00, 0, DateTime.Today.AddDays(-1));
+            sim.RaiseOrderUpdate(JournalingTests.StopOrder(es, OrderAction.Sell, 5990.00), OrderState.Accepted);
+            sim.ApplyFill(es, OrderAction.Buy, 1, 6002.00, 0, DateTime.Now);
+
+            Assert.Equal(1, host.Core.ImportHistory(new List<Account> { sim }, DateTime.Today, DateTime.Today).Skipped);
+            sim.ApplyFill(es, OrderAction.Sell, 2, 6010.00, 0, DateTime.Now);
+
+            TradeRecord trade = Assert.Single(host.Trades("Open1"));
+            Assert.Equal(6001.00, trade.EntryPrice, 6);
+            Assert.Equal(5990.00, trade.InitialStop);
+        }
+    }
+
+    [Fact]
+    public void ALiveFillOrAnAccountImportDuringAHistoryImportDoesNotJoinItsReplay()
+    {
+        using (var host = new JournalHost())
+        {
+            var nq = new Instrument("NQ 12-26", 0.25, 20);
+            var history = new Account("History3", Provider.Sim);
+            DateTime day = DateTime.Today.AddDays(-2).AddHours(9);
+            for (int i = 0; i < 2; i++)
+            {
+                history.ApplyFill(nq, OrderAction.Buy, 1, 21000.00, 0, day.AddHours(i));
+                Order stop = JournalingTests.StopOrder(nq, OrderAction.Sell, 20990.00);
+                stop.Time = day.AddHours(i).AddSeconds(1);
+                history.RaiseOrderUpdate(stop, OrderState.Accepted);
+                history.ApplyFill(nq, OrderAction.Sell, 1, 21001.00, 0, day.AddHours(i).AddMinutes(5));
+            }
+            var other = new Account("Other3", Provider.Sim);
+            other.ApplyFill(nq, OrderAction.Buy, 1, 21000.00, 0, DateTime.Now);
+            other.ApplyFill(nq, OrderAction.Sell, 1, 21002.00, 0, DateTime.Now);
+            Account live = host.Watched("Live3");
+            Execution entry = live.ApplyFill(nq, OrderAction.Buy, 1, 21000.00, 0, DateTime.Now);
+
+            Thread importer = null;
+            Action<TradeRecord> onAdded = r =>
+            {
+                if (r.Account != "History3" || importer != null) return;
+                // A reconnect repeats a live execution, and the import-all button runs, mid-replay.
+                live.RaiseExecutionUpdate(entry);
+                importer = new Thread(() => host.Core.ImportAccount(other));
+                importer.Start();
+                JournalHost.WaitFor(() => !importer.IsAlive || (importer.ThreadState & ThreadState.WaitSleepJoin) != 0);
+            };
+            host.Core.RecordAdded += onAdded;
+            try
+            {
+                host.Core.ImportHistory(new List<Account> { history }, day, day.AddHours(2));
+                importer.Join();
+            }
+            finally
+            {
+                host.Core.RecordAdded -= onAdded;
+            }
+            live.ApplyFill(nq, OrderAction.Sell, 1, 21004.00, 0, DateTime.Now);
+
+            Assert.Equal(new double?[] { 20990.00, 20990.00 }, host.Trades("History3").Select(t => t.InitialStop));
+            Assert.Single(host.Trades("Other3"));
+            Assert.Equal(1, Assert.Single(host.Trades("Live3")).Quantity);
         }
     }
 
