@@ -26,7 +26,7 @@ namespace NinjaTrader.TradeJournal
         /// <summary>A bucket with very few trades is not really a sample. Flagged so
         /// the UI can grey it out instead of presenting four trades with the same
         /// weight as four hundred.</summary>
-        public bool Thin { get { return Trades < 5; } }
+        public bool Thin { get { return Trades < AnalysisReport.MinTrades; } }
     }
 
     /// <summary>One point of the cumulative equity curve.</summary>
@@ -70,7 +70,7 @@ namespace NinjaTrader.TradeJournal
         /// <summary>True when at most a quarter of the trades are ambiguous.</summary>
         public bool Reliable
         {
-            get { return Trades > 0 && (double)Ambiguous / Trades <= 0.25; }
+            get { return Trades > 0 && (double)Ambiguous / Trades <= AnalysisReport.MaxAmbiguousShare; }
         }
     }
 

@@ -245,13 +245,13 @@ namespace NinjaTrader.TradeJournal
             // Profit first: hitting the target should stop you, not be reported as a loss.
             if (s.DailyProfitTargetEnabled && s.DailyProfitTarget > 0 && equity >= s.DailyProfitTarget)
             {
-                return new RiskDecision("DailyProfit", string.Format(CultureInfo.CurrentCulture,
+                return new RiskDecision(RiskReason.DailyProfit, string.Format(CultureInfo.CurrentCulture,
                     "Daily profit target reached: {0:C2} (target {1:C2}).", equity, s.DailyProfitTarget));
             }
 
             if (s.DailyLossLimitEnabled && s.DailyLossLimit > 0 && equity <= -s.DailyLossLimit)
             {
-                return new RiskDecision("DailyLoss", string.Format(CultureInfo.CurrentCulture,
+                return new RiskDecision(RiskReason.DailyLoss, string.Format(CultureInfo.CurrentCulture,
                     "Daily loss limit hit: {0:C2} (limit {1:C2}).", equity, -s.DailyLossLimit));
             }
 
@@ -262,7 +262,7 @@ namespace NinjaTrader.TradeJournal
                 double allowed = tally.Realized * s.GiveBackPercent / 100.0;
                 if (-unrealized > allowed)
                 {
-                    return new RiskDecision("GiveBack", string.Format(CultureInfo.CurrentCulture,
+                    return new RiskDecision(RiskReason.GiveBack, string.Format(CultureInfo.CurrentCulture,
                         "Giving back too much: open loss {0:C2} is more than {1:0.#}% of the {2:C2} you had banked ({3:C2}).",
                         -unrealized, s.GiveBackPercent, tally.Realized, allowed));
                 }
@@ -270,7 +270,7 @@ namespace NinjaTrader.TradeJournal
 
             if (s.LossStreakLockEnabled && s.LossStreakLockCount > 0 && tally.ConsecutiveLosses >= s.LossStreakLockCount)
             {
-                return new RiskDecision("ConsecutiveLosses", string.Format(CultureInfo.CurrentCulture,
+                return new RiskDecision(RiskReason.ConsecutiveLosses, string.Format(CultureInfo.CurrentCulture,
                     "{0} losing trades in a row on {1}.", tally.ConsecutiveLosses, accountName));
             }
 
@@ -327,7 +327,7 @@ namespace NinjaTrader.TradeJournal
         private void ShowWarning(string accountName, int streak, JournalSettings s)
         {
             string message = string.IsNullOrWhiteSpace(s.LossStreakMessage)
-                ? "You're now more likely to revenge trade. Please step away or tighten entry criteria."
+                ? JournalSettings.DefaultLossStreakMessage
                 : s.LossStreakMessage;
 
             int remaining = RemainingBeforeLock(s, streak);

@@ -34,7 +34,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 line.Inlines.Add(new Run(" · "));
             }
 
-            line.Inlines.Add(new Run("v1.0.0 · "));
+            line.Inlines.Add(new Run("v" + ProductVersion.Version + " · "));
             line.Inlines.Add(Link("CheckUpdatesLink", "Check for updates", checkForUpdates));
         }
 
@@ -43,7 +43,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Hyperlink link = new Hyperlink(new Run(text))
             {
                 Name = name,
-                Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#FF6CB4E4"),
+                Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(TradeJournalTheme.Link),
                 TextDecorations = null,
                 Cursor = Cursors.Hand
             };

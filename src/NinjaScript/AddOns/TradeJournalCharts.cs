@@ -26,10 +26,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         private const double TopPad = 14;    // top space for the value above the tallest bar
         private const double Gap    = 6;     // space between two bars
 
-        private static readonly Brush AxisBrush        = Solid("#FF2E353D", 255);
-        private static readonly Brush LabelBrush       = Solid("#FF7C858F", 255);
-        private static readonly Brush ShadeBrush       = Faint("#FFFF6B6B");
-        private static readonly Brush EquityFillBrush  = Faint("#FF3FD69A");
+        private static readonly Brush AxisBrush        = Solid(TradeJournalTheme.GridLine, 255);
+        private static readonly Brush LabelBrush       = Solid(TradeJournalTheme.TextMuted, 255);
+        private static readonly Brush ShadeBrush       = Faint(TradeJournalTheme.Negative);
+        private static readonly Brush EquityFillBrush  = Faint(TradeJournalTheme.Positive);
 
         private static Brush Faint(string hex)
         {
@@ -61,8 +61,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             Border border = new Border
             {
-                Background      = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF24282E")),
-                BorderBrush     = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF3A4149")),
+                Background      = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TradeJournalTheme.PanelBg)),
+                BorderBrush     = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TradeJournalTheme.Border)),
                 BorderThickness = new Thickness(1),
                 Padding         = new Thickness(8),
                 Child           = panel

@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		// The activation page, with the key and the Machine ID filled in.
 		public static string ActivationUrl(string key, string machineId)
 		{
-			return "https://www.talnozo.com/activate?k=" + System.Uri.EscapeDataString(key ?? string.Empty) +
+			return TalnozoLinks.ActivatePrefix + System.Uri.EscapeDataString(key ?? string.Empty) +
 				"&m=" + System.Uri.EscapeDataString(machineId ?? string.Empty);
 		}
 
@@ -57,8 +57,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 			// The ID can be missing, so the window explains instead of printing a blank.
 			var machineId = Entitlement.MachineId;
-			machineIdText.Text = machineId ?? ("NinjaTrader didn't report a Machine ID. " +
-				"Restart NinjaTrader, then try again.");
+			machineIdText.Text = machineId ?? Entitlement.NoMachineId;
 
 			((Button)root.FindName("CopyButton")).Click += delegate
 			{
@@ -86,8 +85,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 			((Button)root.FindName("OpenFileButton")).Click += delegate { OpenFile(); };
 			((Button)root.FindName("CloseButton")).Click += delegate { Close(); };
 
-			((Hyperlink)root.FindName("LostKeyLink")).Click += delegate { TalnozoLinks.Open("https://www.talnozo.com/lost-key"); };
-			((Hyperlink)root.FindName("BuyLink")).Click += delegate { TalnozoLinks.Open("https://www.talnozo.com/apps/trading-journal-nt8"); };
+			((Hyperlink)root.FindName("LostKeyLink")).Click += delegate { TalnozoLinks.Open(TalnozoLinks.LostKey); };
+			((Hyperlink)root.FindName("BuyLink")).Click += delegate { TalnozoLinks.Open(TalnozoLinks.Buy); };
 
 			CheckKey();
 			var now = Entitlement.Current;

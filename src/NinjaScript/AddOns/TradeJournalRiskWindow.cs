@@ -128,7 +128,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             warnBox.IsChecked            = s.LossStreakWarnEnabled;
             warnCountBox.Text            = s.LossStreakWarnCount.ToString(CultureInfo.CurrentCulture);
-            messageBox.Text              = s.LossStreakMessage ?? "You're now more likely to revenge trade. Please step away or tighten entry criteria.";
+            messageBox.Text              = s.LossStreakMessage ?? JournalSettings.DefaultLossStreakMessage;
 
             streakLockBox.IsChecked      = s.LossStreakLockEnabled;
             streakLockCountBox.Text      = s.LossStreakLockCount.ToString(CultureInfo.CurrentCulture);
@@ -211,7 +211,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             s.LossStreakLockCount      = ParseInt(streakLockCountBox.Text, s.LossStreakLockCount, 1, 50);
 
             if (string.IsNullOrEmpty(s.LossStreakMessage))
-                s.LossStreakMessage = "You're now more likely to revenge trade. Please step away or tighten entry criteria.";
+                s.LossStreakMessage = JournalSettings.DefaultLossStreakMessage;
 
             JournalCore.Instance.UpdateSettings(s);
         }
@@ -278,7 +278,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             string message = (messageBox.Text ?? string.Empty).Trim();
             if (string.IsNullOrEmpty(message))
-                message = "You're now more likely to revenge trade. Please step away or tighten entry criteria.";
+                message = JournalSettings.DefaultLossStreakMessage;
 
             // Preview with the values as they currently stand in the boxes, not the saved ones.
             JournalSettings s = JournalCore.Instance.Settings.Clone();
@@ -351,7 +351,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                   + "<ScrollViewer Grid.Row='0' VerticalScrollBarVisibility='Auto'><StackPanel Margin='0,0,24,0'>"
 
                   + "<Border x:Name='BetaPanel' BorderBrush='#FFFFC94D' Background='#FF2E2A1E' BorderThickness='1' CornerRadius='3' Padding='10,8' Margin='0,0,0,12'>"
-                  + "<TextBlock Text='Beta - still being tested and may not behave as described. It can close positions and cancel orders. You use it entirely at your own risk and accept all liability; the author accepts no liability for any loss it causes or fails to prevent.' TextWrapping='Wrap' Foreground='#FFFFC94D'/></Border>"
+                  + "<TextBlock Text='" + BetaWarning + "' TextWrapping='Wrap' Foreground='#FFFFC94D'/></Border>"
 
                   + "<CheckBox x:Name='EnabledBox' Content='Enforce the risk guardrails below' FontWeight='Bold' Margin='0,0,0,4'/>"
                   + Note("Off by default. These rules close live positions and cancel orders, so nothing here runs until you tick that box.")

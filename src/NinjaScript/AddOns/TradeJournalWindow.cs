@@ -147,7 +147,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				updateMessage.Text = "Checking…";
 
 			System.Threading.ThreadPool.QueueUserWorkItem(delegate {
-				UpdateResult result = UpdateCheck.Run("https://www.talnozo.com/download/trading-journal-nt8/latest.json", "1.0.0", 10000);
+				UpdateResult result = UpdateCheck.Run(UpdateCheck.ManifestUrl, ProductVersion.Version, 10000);
 				try { Dispatcher.BeginInvoke((Action)delegate { ShowUpdateResult(result); }); }
 				catch (Exception ex)
                     { JournalStore.Log("Update result lost: " + ex.Message); }
