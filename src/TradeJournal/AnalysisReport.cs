@@ -191,8 +191,8 @@ namespace NinjaTrader.TradeJournal
 				{
 					double risk = t.RiskCurrency.Value;
 					double commission = t.Commission;
-					double mfeR = (double)t.MfeTicks.Value / t.RiskTicks.Value;
-					double maeR = (double)t.MaeTicks.Value / t.RiskTicks.Value;
+					double mfeR = t.MfeTicks.Value / t.RiskTicks.Value;
+					double maeR = t.MaeTicks.Value / t.RiskTicks.Value;
 
 					bool hit = mfeR >= target;
 					bool stopHit = maeR >= 1.0;
@@ -239,8 +239,8 @@ namespace NinjaTrader.TradeJournal
 			var winners = judged.Where(t => t.Pnl > 0.0 && t.MfeTicks.Value > 0).ToList();
 			if (winners.Count == 0) return;
 
-			AvgCaptureWinners = winners.Average(t => (double)t.PnlTicks / t.MfeTicks.Value * 100.0);
-			AvgGivebackR = winners.Average(t => ((double)t.MfeTicks.Value - t.PnlTicks) / t.RiskTicks.Value);
+			AvgCaptureWinners = winners.Average(t => t.PnlTicks / t.MfeTicks.Value * 100.0);
+			AvgGivebackR = winners.Average(t => (t.MfeTicks.Value - t.PnlTicks) / t.RiskTicks.Value);
 		}
 
 		void BuildScatter(List<TradeRecord> judged)
@@ -249,7 +249,7 @@ namespace NinjaTrader.TradeJournal
 			{
 				Scatter.Add(new ScatterPoint
 				{
-					MaeR = (double)t.MaeTicks.Value / t.RiskTicks.Value,
+					MaeR = t.MaeTicks.Value / t.RiskTicks.Value,
 					ResultR = t.GrossPnl / t.RiskCurrency.Value,
 					Winner = t.Pnl > 0.0,
 				});
@@ -357,7 +357,7 @@ namespace NinjaTrader.TradeJournal
 
 			// Dollars the winners left on the table: everything reached beyond
 			// what they kept, at each trade's own value per tick.
-			double forgone = winners.Sum(t => ((double)t.MfeTicks.Value - t.PnlTicks) * t.TickSize * t.PointValue * t.Quantity);
+			double forgone = winners.Sum(t => (t.MfeTicks.Value - t.PnlTicks) * t.TickSize * t.PointValue * t.Quantity);
 
 			Add(
 				"Your winners kept " + AvgCaptureWinners.Value.ToString("0", CultureInfo.InvariantCulture) + "% of what they offered",
@@ -373,7 +373,7 @@ namespace NinjaTrader.TradeJournal
 			// Initial-risk multiples: the figure says how much of the original
 			// stop a trade actually consumed.
 			var consumed = judged.Where(t => t.Pnl > 0.0)
-				.Select(t => (double)t.MaeTicks.Value / t.RiskTicks.Value)
+				.Select(t => t.MaeTicks.Value / t.RiskTicks.Value)
 				.OrderBy(x => x)
 				.ToList();
 			if (consumed.Count < MinTrades) return;

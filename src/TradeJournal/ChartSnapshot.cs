@@ -298,7 +298,7 @@ namespace NinjaTrader.TradeJournal
             try
             {
                 if (window.Dispatcher.CheckAccess()) action();
-                else window.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, TimeSpan.FromSeconds(5), (Delegate)action);
+                else window.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, TimeSpan.FromSeconds(5), action);
             }
             catch (Exception ex) { JournalStore.Log("Dispatcher invoke failed: " + ex.Message); }
         }

@@ -99,8 +99,8 @@ namespace NinjaTrader.TradeJournal
         }
 
         // Exact 2-dp values (null when there are no trades). Negatives use the minus form (-$12.35).
-        public string ExpectancyExact { get { return Count == 0 ? (string)null : Money2(Expectancy); } }
-        public string MaxDrawdownExact { get { return Count == 0 ? (string)null : Money2(-MaxDrawdown); } }
-        public string AvgWinLossExact { get { return Count == 0 ? (string)null : Money2(AvgWin) + "  /  " + Money2(AvgLoss); } }
+        public string ExpectancyExact { get { return Count == 0 ? null : Money2(Expectancy); } }
+        public string MaxDrawdownExact { get { return Count == 0 ? null : Money2(-MaxDrawdown); } }
+        public string AvgWinLossExact { get { return Count == 0 ? null : Money2(AvgWin) + "  /  " + Money2(AvgLoss); } }
     }
 }

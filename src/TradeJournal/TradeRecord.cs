@@ -455,7 +455,7 @@ namespace NinjaTrader.TradeJournal
                 return price;
             }
 
-            int decimals = (int)(decimal.GetBits((decimal)this.TickSize)[3] >> 16) & 0xFF;
+            int decimals = (decimal.GetBits((decimal)this.TickSize)[3] >> 16) & 0xFF;
             return Math.Round(price, Math.Min(15, decimals + 2));
         }
 

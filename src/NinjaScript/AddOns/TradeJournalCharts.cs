@@ -197,8 +197,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         panel.Children.Add(name);
                         panel.Children.Add(value);
 
-                        string tip = BucketTip(b);
-                        Tip(tip, rect, name, value);
+                        Tip(BucketTip(b), rect, name, value);
                     }
 
                     // A faint zero line, so a flat bar still reads as zero
@@ -244,8 +243,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         panel.Children.Add(name);
                         panel.Children.Add(count);
 
-                        string tip = BucketTip(b);
-                        Tip(tip, rect, name, count);
+                        Tip(BucketTip(b), rect, name, count);
                     }
                 }
             }, wanted));
@@ -443,8 +441,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     panel.Children.Add(caption);
                     panel.Children.Add(value);
 
-                    string tip = RungTip(r);
-                    Tip(tip, bar, caption, value);
+                    Tip(RungTip(r), bar, caption, value);
                 }
             }, 260));
         }

@@ -44,14 +44,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             Hook(content, "ImportButton", (s, e) => RunImport());
             Hook(content, "CloseButton",  (s, e) => Close());
-            Hook(content, "WeekButton",   (s, e) => { DateTime today = DateTime.Today; SetRange(today.AddDays(-(int)DateTime.Today.DayOfWeek), DateTime.Today); });
+            Hook(content, "WeekButton",   (s, e) => SetRange(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek), DateTime.Today));
             Hook(content, "Days7Button",  (s, e) => SetRange(DateTime.Today.AddDays(-6), DateTime.Today));
             Hook(content, "Days30Button", (s, e) => SetRange(DateTime.Today.AddDays(-29), DateTime.Today));
             Hook(content, "Days90Button", (s, e) => SetRange(DateTime.Today.AddDays(-89), DateTime.Today));
             Hook(content, "YearButton",   (s, e) => SetRange(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
 
-            DateTime today2 = DateTime.Today;
-            SetRange(today2.AddDays(-(int)DateTime.Today.DayOfWeek), DateTime.Today);
+            SetRange(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek), DateTime.Today);
             BuildAccountList();
             LockView.Attach(this, content);
         }

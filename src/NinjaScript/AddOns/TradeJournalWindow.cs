@@ -712,8 +712,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		// True while the DataGrid has an item or cell editor open (IEditableCollectionView is how WPF exposes that). Used to defer refresh.
 		private bool IsGridEditing()
 		{
-			ICollectionView v = view as ICollectionView;
-			System.ComponentModel.IEditableCollectionView ev = v as System.ComponentModel.IEditableCollectionView;
+			IEditableCollectionView ev = view as IEditableCollectionView;
 			return ev != null && (ev.IsEditingItem || ev.IsAddingNew);
 		}
 
