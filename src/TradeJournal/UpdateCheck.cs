@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
-using global::System.Threading;
+using System.Threading;
 using System.Collections.Generic;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -42,7 +42,7 @@ namespace NinjaTrader.TradeJournal
 
         public static UpdateResult Run(string manifestUrl, string currentVersion, int timeoutMs)
         {
-            global::System.Threading.Interlocked.Increment(ref requests);
+            Interlocked.Increment(ref requests);
             try
             {
                 // Older frameworks do not negotiate TLS 1.2 unless it is switched on.

@@ -85,7 +85,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             accountFilterBox.SelectedIndex = s.ScreenshotAccounts == ScreenshotAccountFilter.AllTrades ? 0 : 1;
 
             delays.Clear();
-            foreach (InstrumentDelay d in s.InstrumentDelays.OrderBy(delegate (InstrumentDelay entry) { return entry.Instrument; }, StringComparer.OrdinalIgnoreCase))
+            foreach (InstrumentDelay d in s.InstrumentDelays.OrderBy(entry => entry.Instrument, StringComparer.OrdinalIgnoreCase))
                 delays.Add(new InstrumentDelay { Instrument = d.Instrument, Seconds = d.Seconds });
         }
 
