@@ -1348,10 +1348,10 @@ namespace NinjaTrader.TradeJournal
 
             double direction = op.IsLong ? 1.0 : -1.0;
             double tick = op.TickSize > 0 ? op.TickSize : 0.01;
-            double itemValue = op.PointValue > 0 ? op.PointValue : 1;
+            double pointValue = op.PointValue > 0 ? op.PointValue : 1;
 
             double priceDiff = (exitPrice - entryPrice) * direction;
-            double grossPnl = priceDiff * matched * itemValue;
+            double grossPnl = priceDiff * matched * pointValue;
             double commission = op.Entries.Sum(l => l.Commission) + op.Exits.Sum(l => l.Commission);
             double pnl = grossPnl - commission;
 
@@ -1369,7 +1369,7 @@ namespace NinjaTrader.TradeJournal
                 EntryPrice = entryPrice,
                 ExitPrice = exitPrice,
                 TickSize = tick,
-                PointValue = itemValue,
+                PointValue = pointValue,
                 GrossPnl = grossPnl,
                 Commission = commission,
                 Pnl = pnl,

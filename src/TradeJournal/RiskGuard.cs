@@ -295,21 +295,21 @@ namespace NinjaTrader.TradeJournal
 
             // The lock takes precedence - hitting it is reported by Trip, and warning about the same
             // streak in the same breath would just read as one alert the wrong number of times.
-            bool warnInstead = s.LossStreakLockEnabled && s.LossStreakLockCount > 0
+            bool lockInstead = s.LossStreakLockEnabled && s.LossStreakLockCount > 0
                                && streak >= s.LossStreakLockCount;
 
-            if (!warnInstead && s.LossStreakWarnEnabled && s.LossStreakWarnCount > 0 && streak >= s.LossStreakWarnCount)
+            if (!lockInstead && s.LossStreakWarnEnabled && s.LossStreakWarnCount > 0 && streak >= s.LossStreakWarnCount)
             {
-                bool ask;
+                bool warn;
                 lock (riskLock)
                 {
                     int prior;
                     warnedStreak.TryGetValue(rec.Account, out prior);
-                    ask = streak > prior;
-                    if (ask) warnedStreak[rec.Account] = streak;
+                    warn = streak > prior;
+                    if (warn) warnedStreak[rec.Account] = streak;
                 }
 
-                if (ask)
+                if (warn)
                 {
                     // Only warn when the streak has grown past the last warning shown for this account.
                     ShowWarning(rec.Account, streak, s);

@@ -106,7 +106,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // than reopening nothing - the old copy is already closed.
                             JournalStore.Log("Reopen failed, opening a default window instead: " + exception.Message);
                             try { new TradeJournalWindow().Show(); }
-                            catch (Exception exception2) { JournalStore.Log("Reopen failed: " + exception2.Message); }
+                            catch (Exception fallbackException) { JournalStore.Log("Reopen failed: " + fallbackException.Message); }
                         }
                     }));
                 }

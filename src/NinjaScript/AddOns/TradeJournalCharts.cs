@@ -293,11 +293,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 // Drawdown behind the curve
                 bool atStart = report.DrawdownFrom < 0;
-                bool atEnd = report.DrawdownTo >= 0;
+                bool hasDrawdown = report.DrawdownTo >= 0;
 
                 double shadeLeft = xOf(atStart ? points[0].Index : report.DrawdownFrom);
 
-                if (atEnd)
+                if (hasDrawdown)
                 {
                     Rectangle shade = new Rectangle
                     {
@@ -332,7 +332,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 });
 
                 // Labels the peak and the trough of the drawdown
-                if (atEnd)
+                if (hasDrawdown)
                 {
                     double peak = atStart ? 0 : points[report.DrawdownFrom].Cumulative;
                     double trough = points[report.DrawdownTo].Cumulative;

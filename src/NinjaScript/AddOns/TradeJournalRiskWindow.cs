@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private CheckBox    warnBox;
         private TextBox     warnCountBox;
-        private TextBox     messageBox;
+        private TextBox     streakMessageBox;
 
         private CheckBox    streakLockBox;
         private TextBox     streakLockCountBox;
@@ -79,7 +79,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             warnBox            = (CheckBox)root.FindName("WarnBox");
             warnCountBox       = (TextBox)root.FindName("WarnCountBox");
-            messageBox         = (TextBox)root.FindName("MessageBox");
+            streakMessageBox   = (TextBox)root.FindName("MessageBox");
 
             streakLockBox      = (CheckBox)root.FindName("StreakLockBox");
             streakLockCountBox = (TextBox)root.FindName("StreakLockCountBox");
@@ -128,7 +128,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             warnBox.IsChecked            = s.LossStreakWarnEnabled;
             warnCountBox.Text            = s.LossStreakWarnCount.ToString(CultureInfo.CurrentCulture);
-            messageBox.Text              = s.LossStreakMessage ?? JournalSettings.DefaultLossStreakMessage;
+            streakMessageBox.Text        = s.LossStreakMessage ?? JournalSettings.DefaultLossStreakMessage;
 
             streakLockBox.IsChecked      = s.LossStreakLockEnabled;
             streakLockCountBox.Text      = s.LossStreakLockCount.ToString(CultureInfo.CurrentCulture);
@@ -205,7 +205,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             s.LossStreakWarnEnabled    = warnBox.IsChecked == true;
             s.LossStreakWarnCount      = ParseInt(warnCountBox.Text, s.LossStreakWarnCount, 1, 50);
-            s.LossStreakMessage        = (messageBox.Text ?? string.Empty).Trim();
+            s.LossStreakMessage        = (streakMessageBox.Text ?? string.Empty).Trim();
 
             s.LossStreakLockEnabled    = streakLockBox.IsChecked == true;
             s.LossStreakLockCount      = ParseInt(streakLockCountBox.Text, s.LossStreakLockCount, 1, 50);
@@ -276,7 +276,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void TestAlert()
         {
-            string message = (messageBox.Text ?? string.Empty).Trim();
+            string message = (streakMessageBox.Text ?? string.Empty).Trim();
             if (string.IsNullOrEmpty(message))
                 message = JournalSettings.DefaultLossStreakMessage;
 

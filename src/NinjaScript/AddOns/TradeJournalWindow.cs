@@ -1087,7 +1087,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				if (dlg.ShowDialog(this) != true)
 					return;
 
-				File.WriteAllText(dlg.FileName, BuildCsv(view.Cast<TradeRecord>().OrderBy(r2 => r2.SeqNo)), System.Text.Encoding.UTF8);
+				File.WriteAllText(dlg.FileName, BuildCsv(view.Cast<TradeRecord>().OrderBy(r => r.SeqNo)), System.Text.Encoding.UTF8);
 				System.Windows.MessageBox.Show(this, "Exported to " + dlg.FileName, "Trade Journal", MessageBoxButton.OK, MessageBoxImage.Information);
 			} catch (Exception ex) {
 				System.Windows.MessageBox.Show(this, "Export failed: " + ex.Message, "Trade Journal");
