@@ -347,7 +347,7 @@ namespace NinjaTrader.TradeJournal
         {
             if (target.Window == null) return null;
             ShareScreenshotType screenshotType = settings.Mode == SnapshotMode.ChartAreaOnly
-                ? ShareScreenshotType.ChartAreaOnly : ShareScreenshotType.WholeWindow;
+                ? ShareScreenshotType.Chart : ShareScreenshotType.Window;
 
             BitmapSource captured = null;
             InvokeOn(target.Window, () =>

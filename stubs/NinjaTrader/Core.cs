@@ -53,8 +53,6 @@ namespace NinjaTrader.NinjaScript
 {
     public enum State { SetDefaults, Configure, Terminated }
 
-    public enum ShareScreenshotType { ChartAreaOnly, WholeWindow }
-
     public static class NinjaScript
     {
         /// <summary>NinjaTrader's log; here, standard error.</summary>

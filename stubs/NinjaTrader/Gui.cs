@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using NinjaTrader.Cbi;
-using NinjaTrader.NinjaScript;
 
 namespace NinjaTrader.Gui.Tools
 {
@@ -53,6 +52,8 @@ namespace NinjaTrader.Gui
 
 namespace NinjaTrader.Gui.Chart
 {
+    public enum ShareScreenshotType { Chart, Window }
+
     public class Chart : Tools.NTWindow
     {
         /// <summary>The whole window rendered to a bitmap, whichever type is asked for.</summary>
