@@ -39,7 +39,7 @@ internal static class Program
         var accounts = new Dictionary<string, Account>();
         foreach (string[] f in lines)
             if ((f[0] == "fill" || f[0] == "stop") && !accounts.ContainsKey(f[1]))
-                accounts[f[1]] = Account.Connect(f[1], Provider.Sim);
+                accounts[f[1]] = Account.Connect(f[1], Provider.Simulator);
 
         JournalCore.Instance.Start();
 

@@ -467,7 +467,7 @@ namespace NinjaTrader.TradeJournal
             try
             {
                 // Only the playback and simulator providers are repaired.
-                if (account.Provider != Provider.Playback && account.Provider != Provider.Sim) return;
+                if (account.Provider != Provider.Playback && account.Provider != Provider.Simulator) return;
                 name = account.Name;
             }
             catch { return; }
@@ -1078,7 +1078,7 @@ namespace NinjaTrader.TradeJournal
                 Connection c = account.Connection;
                 ConnectOptions o = c == null ? null : c.Options;
                 // No connection object is judged on the account's own provider alone.
-                if (o == null) return IsLive(account.Provider, false, Mode.Live, false, Provider.Sim);
+                if (o == null) return IsLive(account.Provider, false, Mode.Live, false, Provider.Simulator);
                 return IsLive(account.Provider, true, o.Mode, o.IsDemo, o.Provider);
             }
             catch
@@ -1092,11 +1092,11 @@ namespace NinjaTrader.TradeJournal
         /// </summary>
         public static bool IsLive(Provider accountProvider, bool hasConnection, Mode connectionMode, bool isDemo, Provider connectionProvider)
         {
-            if (accountProvider == Provider.Playback || accountProvider == Provider.Sim) return false;
+            if (accountProvider == Provider.Playback || accountProvider == Provider.Simulator) return false;
             if (!hasConnection) return false;
             if (connectionMode != Mode.Live) return false;
             if (isDemo) return false;
-            if (connectionProvider == Provider.Playback || connectionProvider == Provider.Sim) return false;
+            if (connectionProvider == Provider.Playback || connectionProvider == Provider.Simulator) return false;
             return true;
         }
 

@@ -13,7 +13,7 @@ using NinjaTrader.Data;
 namespace NinjaTrader.Cbi
 {
     public enum ConnectionStatus { Disconnected, Connected }
-    public enum Provider { Playback, Sim }
+    public enum Provider { Playback, Simulator }
     public enum Mode { Live }
     public enum OrderState { Initialized, Submitted, Accepted, TriggerPending, Working, ChangePending, ChangeSubmitted, PartFilled, Filled, Cancelled }
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }

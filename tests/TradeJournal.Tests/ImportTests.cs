@@ -15,7 +15,7 @@ public class ImportTests
         using (var host = new JournalHost())
         {
             var es = new Instrument("ES 12-26", 0.25, 50);
-            var sim = new Account("Import1", Provider.Sim);
+            var sim = new Account("Import1", Provider.Simulator);
             DateTime t = DateTime.Now.AddMinutes(-10);
             sim.ApplyFill(es, OrderAction.Buy, 1, 6000.00, 0, t);
             sim.ApplyFill(es, OrderAction.Sell, 1, 6001.00, 0, t.AddMinutes(1));
@@ -42,7 +42,7 @@ public class ImportTests
         using (var host = new JournalHost())
         {
             var nq = new Instrument("NQ 12-26", 0.25, 20);
-            var history = new Account("History1", Provider.Sim);
+            var history = new Account("History1", Provider.Simulator);
             DateTime day = DateTime.Today.AddDays(-3);
             history.ApplyFill(nq, OrderAction.Buy, 1, 21000.00, 0, day.AddHours(-1));
             history.ApplyFill(nq, OrderAction.Sell, 1, 21005.00, 0, day.AddHours(9));
@@ -91,7 +91,7 @@ public class ImportTests
         using (var host = new JournalHost())
         {
             var nq = new Instrument("NQ 12-26", 0.25, 20);
-            var history = new Account("History3", Provider.Sim);
+            var history = new Account("History3", Provider.Simulator);
             DateTime day = DateTime.Today.AddDays(-2).AddHours(9);
             for (int i = 0; i < 2; i++)
             {
@@ -101,7 +101,7 @@ public class ImportTests
                 history.RaiseOrderUpdate(stop, OrderState.Accepted);
                 history.ApplyFill(nq, OrderAction.Sell, 1, 21001.00, 0, day.AddHours(i).AddMinutes(5));
             }
-            var other = new Account("Other3", Provider.Sim);
+            var other = new Account("Other3", Provider.Simulator);
             other.ApplyFill(nq, OrderAction.Buy, 1, 21000.00, 0, DateTime.Now);
             other.ApplyFill(nq, OrderAction.Sell, 1, 21002.00, 0, DateTime.Now);
             Account live = host.Watched("Live3");
@@ -144,7 +144,7 @@ public class ImportTests
             Assert.Equal(new[] { "No account selected." },
                 host.Core.ImportHistory(new List<Account>(), day, day).Errors);
             Assert.Equal(new[] { "The end date is before the start date." },
-                host.Core.ImportHistory(new List<Account> { new Account("History2", Provider.Sim) }, day, day.AddDays(-1)).Errors);
+                host.Core.ImportHistory(new List<Account> { new Account("History2", Provider.Simulator) }, day, day.AddDays(-1)).Errors);
         }
     }
 }

@@ -57,7 +57,7 @@ internal sealed class JournalHost : IDisposable
     /// <summary>Connects a Sim account and waits until the journal watches it.</summary>
     public Account Watched(string name)
     {
-        return Watch(new Account(name, Provider.Sim));
+        return Watch(new Account(name, Provider.Simulator));
     }
 
     /// <summary>Connects an account the test has already traded on and waits until the journal watches it.</summary>

@@ -74,7 +74,7 @@ public class JournalingTests
         using (var host = new JournalHost())
         {
             var cl = new Instrument("CL 01-27", 0.01, 1000);
-            var sim = new Account("Repeat1", Provider.Sim);
+            var sim = new Account("Repeat1", Provider.Simulator);
             // Bought before the journal watched the account: the sale closes a position it never saw opened.
             sim.ApplyFill(cl, OrderAction.Buy, 1, 70.00, 0, DateTime.Now);
             host.Watch(sim);
