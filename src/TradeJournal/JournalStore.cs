@@ -17,7 +17,7 @@ namespace NinjaTrader.TradeJournal
         public static string OpenFile { get { return Path.Combine(RootDir, "open.xml"); } }
         public static string LocksFile { get { return Path.Combine(RootDir, "risk.xml"); } }
         public static string LogFile { get { return Path.Combine(RootDir, "tradejournal.log"); } }
-        // cross-session screenshot-reopen handoff files
+        // cross-session window-reopen handoff files
         public static string ReopenHintFile { get { return Path.Combine(RootDir, "reopen.hint"); } }
         public static string ReopenAckFile { get { return Path.Combine(RootDir, "reopen.ack"); } }
 
@@ -240,7 +240,7 @@ namespace NinjaTrader.TradeJournal
         }
 
         // ------------------------------------------------------------------
-        // Screenshot-reopen cross-session handoff files.
+        // Window-reopen cross-session handoff files.
         // WriteReopenHint: propose side -- clears any stale ack under the lock, then atomic
         // write. TakeReopenHint: show side -- read-then-delete under the lock and hand the
         // text to HandoffRules.ParseReopenHint. A stuck hint file is always consumed.

@@ -11,11 +11,11 @@ namespace NinjaTrader.TradeJournal
     /// <summary>
     /// Behavioural risk controls:
     ///
-    ///   m_riskGuard = new RiskGuard(this);
-    ///   m_riskGuard.Start();
-    ///   m_riskGuard.Stop();
-    ///   m_riskGuard.OnTradeClosed(rec);      // on every closed trade
-    ///   m_riskGuard.InspectOrder(order, st); // from the Account.OrderUpdate handler
+    ///   Risk = new RiskGuard(this);
+    ///   Risk.Start();
+    ///   Risk.Stop();
+    ///   Risk.OnTradeClosed(rec);      // on every closed trade
+    ///   Risk.InspectOrder(order, st); // from the Account.OrderUpdate handler
     ///
     /// What it does, per account, for the trading session:
     ///   1. Daily profit target - reached, lock the account.
