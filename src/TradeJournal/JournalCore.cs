@@ -30,6 +30,8 @@ namespace NinjaTrader.TradeJournal
         // State
         // ------------------------------------------------------------------
         private readonly object sync = new object();
+        // One save at a time, snapshot and write together, so the newest snapshot is the one that lands last.
+        private readonly object saveSync = new object();
 
         private readonly List<TradeRecord> records = new List<TradeRecord>();
         private readonly Dictionary<string, OpenPosition> openPositions = new Dictionary<string, OpenPosition>();
@@ -1647,14 +1649,14 @@ namespace NinjaTrader.TradeJournal
             if (!Monitor.TryEnter(sync, timeoutMs)) return false;
             try { /* the monitor is reacquired in SaveCore */ }
             finally { Monitor.Exit(sync); }
-            SaveCore();
+            lock (saveSync) SaveCore();
             return true;
         }
 
         public void SaveNow()
         {
             if (RefuseWhenBlocked("SaveNow")) return;
-            SaveCore();
+            lock (saveSync) SaveCore();
         }
 
         private void SaveCore()
@@ -1702,7 +1704,7 @@ namespace NinjaTrader.TradeJournal
             {
                 bool dirty;
                 lock (sync) dirty = pendingSave || processedDirty || openDirty;
-                if (dirty) SaveCore();
+                if (dirty) lock (saveSync) SaveCore();
             }
             catch (Exception ex)
             {

@@ -298,6 +298,14 @@ namespace NinjaTrader.TradeJournal
             bool lockInstead = s.LossStreakLockEnabled && s.LossStreakLockCount > 0
                                && streak >= s.LossStreakLockCount;
 
+            // A shorter streak than the one last warned about means a win, a scratch or a new session broke it:
+            // the next streak is warned about afresh.
+            lock (riskLock)
+            {
+                int warnedAt;
+                if (warnedStreak.TryGetValue(rec.Account, out warnedAt) && streak < warnedAt) warnedStreak.Remove(rec.Account);
+            }
+
             if (!lockInstead && s.LossStreakWarnEnabled && s.LossStreakWarnCount > 0 && streak >= s.LossStreakWarnCount)
             {
                 bool warn;

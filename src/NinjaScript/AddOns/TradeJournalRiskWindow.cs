@@ -182,9 +182,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             s.RiskAccounts  = scopeBox.SelectedIndex == 0 ? RiskAccountScope.All
                             : scopeBox.SelectedIndex == 1 ? RiskAccountScope.LiveOnly
                                                           : RiskAccountScope.Chosen;
-            s.RiskChosenAccounts = string.Join(", ", accountBoxes.Where(cb => cb.IsChecked == true)
-                                                                 .Select(cb => Convert.ToString(cb.Tag))
-                                                                 .ToArray());
+            // With no accounts connected there are no boxes to read, so the earlier choice stands.
+            if (accountBoxes.Count > 0)
+                s.RiskChosenAccounts = string.Join(", ", accountBoxes.Where(cb => cb.IsChecked == true)
+                                                                     .Select(cb => Convert.ToString(cb.Tag))
+                                                                     .ToArray());
 
             int h, m;
             if (TryParseTimeOfDay(sessionResetBox.Text, out h, out m))

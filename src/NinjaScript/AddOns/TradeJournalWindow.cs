@@ -946,10 +946,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 				}
 
 				try {
-					System.Diagnostics.Process p = new System.Diagnostics.Process();
-					p.StartInfo.FileName  = path;
-					p.StartInfo.UseShellExecute = true;
-					p.Start();
+					using (System.Diagnostics.Process p = new System.Diagnostics.Process()) {
+						p.StartInfo.FileName  = path;
+						p.StartInfo.UseShellExecute = true;
+						p.Start();
+					}
 				} catch (Exception ex) {
 					failed.Add(path + " (" + ex.Message + ")");
 				}
@@ -1564,7 +1565,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					 "<DataGridTextColumn Header='Date' Width='92' IsReadOnly='True' SortMemberPath='EntryTime' Binding='{Binding EntryTime, StringFormat=ddd dd MMM}'/>" +
 					 "<DataGridTextColumn Header='In' Width='66' IsReadOnly='True' SortMemberPath='EntryTime' Binding='{Binding EntryTime, StringFormat=HH:mm:ss}'/>" +
 					 "<DataGridTextColumn Header='Out' Width='66' IsReadOnly='True' SortMemberPath='ExitTime' Binding='{Binding ExitTime, StringFormat=HH:mm:ss}'/>" +
-					 "<DataGridTextColumn Header='Hold' Width='62' IsReadOnly='True' SortMemberPath='ExitTime' Binding='{Binding HoldTimeText}'/>" +
+					 "<DataGridTextColumn Header='Hold' Width='62' IsReadOnly='True' SortMemberPath='HoldTime' Binding='{Binding HoldTimeText}'/>" +
 					 "<DataGridTextColumn Header='Account' Width='100' IsReadOnly='True' Binding='{Binding Account}'/>" +
 					 "<DataGridTextColumn Header='Instrument' Width='92' IsReadOnly='True' Binding='{Binding Instrument}'/>" +
 					 "<DataGridTemplateColumn Header='Side' Width='52' SortMemberPath='Direction'><DataGridTemplateColumn.CellTemplate><DataTemplate><TextBlock Text='{Binding Direction}' Foreground='{Binding DirectionBrush}' FontWeight='SemiBold' HorizontalAlignment='Center'/></DataTemplate></DataGridTemplateColumn.CellTemplate></DataGridTemplateColumn>" +
