@@ -1649,52 +1649,55 @@ namespace NinjaTrader.TradeJournal
             if (!Monitor.TryEnter(sync, timeoutMs)) return false;
             try { /* the monitor is reacquired in SaveCore */ }
             finally { Monitor.Exit(sync); }
-            lock (saveSync) SaveCore();
+            SaveCore();
             return true;
         }
 
         public void SaveNow()
         {
             if (RefuseWhenBlocked("SaveNow")) return;
-            lock (saveSync) SaveCore();
+            SaveCore();
         }
 
         private void SaveCore()
         {
-            List<TradeRecord> trades;
-            List<ProcessedExecution> processed = null;
-            List<OpenPositionState> open = null;
-
-            lock (sync)
+            lock (saveSync)
             {
-                pendingSave = false;
-                trades = records.ToList();
+                List<TradeRecord> trades;
+                List<ProcessedExecution> processed = null;
+                List<OpenPositionState> open = null;
 
-                if (openDirty)
+                lock (sync)
                 {
-                    openDirty = false;
-                    open = new List<OpenPositionState>();
-                    foreach (OpenPosition op in openPositions.Values)
+                    pendingSave = false;
+                    trades = records.ToList();
+
+                    if (openDirty)
                     {
-                        if (op == null || op.OpenQty <= 0) continue;
-                        open.Add(op.ToState());
+                        openDirty = false;
+                        open = new List<OpenPositionState>();
+                        foreach (OpenPosition op in openPositions.Values)
+                        {
+                            if (op == null || op.OpenQty <= 0) continue;
+                            open.Add(op.ToState());
+                        }
+                    }
+
+                    if (processedDirty)
+                    {
+                        processedDirty = false;
+                        var cutoff = DateTime.Now.AddDays(-Math.Max(1, Settings.KeepProcessedIdsDays));
+                        processed = processedExecs
+                            .Where(kv => kv.Value > cutoff)
+                            .Select(kv => new ProcessedExecution { Key = kv.Key, Time = kv.Value })
+                            .ToList();
                     }
                 }
 
-                if (processedDirty)
-                {
-                    processedDirty = false;
-                    var cutoff = DateTime.Now.AddDays(-Math.Max(1, Settings.KeepProcessedIdsDays));
-                    processed = processedExecs
-                        .Where(kv => kv.Value > cutoff)
-                        .Select(kv => new ProcessedExecution { Key = kv.Key, Time = kv.Value })
-                        .ToList();
-                }
+                JournalStore.SaveTrades(trades);
+                if (processed != null) JournalStore.SaveProcessed(processed);
+                if (open != null) JournalStore.SaveOpen(open);
             }
-
-            JournalStore.SaveTrades(trades);
-            if (processed != null) JournalStore.SaveProcessed(processed);
-            if (open != null) JournalStore.SaveOpen(open);
         }
 
         private void FlushSaves(object state)
@@ -1704,7 +1707,7 @@ namespace NinjaTrader.TradeJournal
             {
                 bool dirty;
                 lock (sync) dirty = pendingSave || processedDirty || openDirty;
-                if (dirty) lock (saveSync) SaveCore();
+                if (dirty) SaveCore();
             }
             catch (Exception ex)
             {
